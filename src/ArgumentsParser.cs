@@ -30,13 +30,13 @@ namespace SyroNor.Utils
 			// Loop through the arguments
 			foreach (string argument in args)
 			{
-				// Parse the argument
-				string[] parsedArgument = Splitter.Split(argument, 3);
+				// Parse the argument. Only one with a - or / prefix is split, so a plain value may hold : or =
+				string[] parsedArgument = argument.StartsWith("-") || argument.StartsWith("/") ? Splitter.Split(argument, 3) : new string[] { argument };
 
 				// Ok we found a name after the / or - characters
 				switch (parsedArgument.Length)
 				{
-					// There is no prefix and no separator, so this is a plain value. It belongs to
+					// There is no prefix, so this is a plain value. It belongs to
 					// the preceding flag if one is pending. Otherwise it is dropped.
 					case 1:
 						// If there was no PreviousArgument then this value is not attached to any argument

@@ -220,7 +220,7 @@ namespace SyroNor.Utils.Emailer
 			try
 			{
 				// Prepare server and port
-				SmtpClient client = new SmtpClient();
+				using SmtpClient client = new SmtpClient();
 				client.Host = args[SERVER];
 				if (args.ContainsKey(PORT))
 				{
@@ -250,7 +250,7 @@ namespace SyroNor.Utils.Emailer
 				}
 
 				// Build the e-mail object
-				MailMessage mail = new MailMessage(args[FROM], args[TO].Replace(SPLITTER, ','));
+				using MailMessage mail = new MailMessage(args[FROM], args[TO].Replace(SPLITTER, ','));
 				mail.BodyEncoding = Encoding.UTF8;
 				mail.SubjectEncoding = Encoding.UTF8;
 

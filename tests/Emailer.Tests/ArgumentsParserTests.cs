@@ -8,7 +8,7 @@ namespace SyroNor.Utils.Emailer.Tests
 		[Fact]
 		public void NamesAndValuesInEachForm()
 		{
-			StringDictionary parsed = ArgumentsParser.Parse(new[] { "/Server:mail.test", "-port=2525", "--ssl", "/subject", "Hello there", "/body:\"Hi, it's me\"", "-html" });
+			StringDictionary parsed = ArgumentsParser.Parse(new[] { "/Server:mail.test", "-port=2525", "--ssl", "/subject", "Hello there", "/body:\"Hi, it's me\"", "-html", "/file", "C:\\Mail\\body.txt" });
 
 			Assert.Equal("mail.test", parsed["SERVER"]);
 			Assert.Equal("2525", parsed["port"]);
@@ -16,7 +16,8 @@ namespace SyroNor.Utils.Emailer.Tests
 			Assert.Equal("Hello there", parsed["subject"]);
 			Assert.Equal("Hi, it's me", parsed["body"]);
 			Assert.Equal("true", parsed["html"]);
-			Assert.Equal(6, parsed.Count);
+			Assert.Equal("C:\\Mail\\body.txt", parsed["file"]);
+			Assert.Equal(7, parsed.Count);
 		}
 
 		[Fact]
