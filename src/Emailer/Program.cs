@@ -121,27 +121,27 @@ namespace SyroNor.Utils.Emailer
 			// Every check runs, so the user sees all problems at once rather than only the first.
 			// The result is true only if none of them fail.
 			Console.ForegroundColor = ConsoleColor.Red;
-			bool exitLoop = true;
+			bool valid = true;
 
 			// Check for arguments that result in a conflict
 			if (args.ContainsKey(HTML) && args.ContainsKey(PLAINTEXT))
 			{
 				Console.WriteLine(string.Format("Cannot use /{0} and /{1} together. /{1} is the default.", HTML, PLAINTEXT));
-				exitLoop = false;
+				valid = false;
 			}
 			
 			// File and Body cannot be used together
 			if (args.ContainsKey(BODY) && args.ContainsKey(FILE))
 			{
 				Console.WriteLine(string.Format("Cannot use /{0} and /{1} together. You must use one or the other.", BODY, FILE));
-				exitLoop = false;
+				valid = false;
 			}
 
 			// Username and password should be used together
 			if (args.ContainsKey(USERNAME) && !args.ContainsKey(PASSWORD) || args.ContainsKey(PASSWORD) && !args.ContainsKey(USERNAME))
 			{
 				Console.WriteLine("You must use /{0} and /{1} together for mail server authentication.", USERNAME, PASSWORD);
-				exitLoop = false;
+				valid = false;
 			}
 
 			// Priority must be valid
@@ -149,14 +149,14 @@ namespace SyroNor.Utils.Emailer
 				&& !Enum.IsDefined(typeof(MailPriority), args[PRIORITY].Substring(0, 1).ToUpper() + args[PRIORITY].Substring(1).ToLower()))
 			{
 				Console.WriteLine(string.Format("Unknown value provided for /{0} ({1}), use High, Low or Normal.", PRIORITY, args[PRIORITY]));
-				exitLoop = false;
+				valid = false;
 			}
 
 			// Check if provided file exists
 			if (args.ContainsKey(FILE) && !File.Exists(args[FILE]))
 			{
 				Console.WriteLine(string.Format("Could not find message file '{0}'.", args[FILE]));
-				exitLoop = false;
+				valid = false;
 			}
 
 			// Check if each provided attachment exist
@@ -172,7 +172,7 @@ namespace SyroNor.Utils.Emailer
 					if (!File.Exists(attachment))
 					{
 						Console.WriteLine(string.Format("Could not find attachment '{0}'.", attachment));
-						exitLoop = false;
+						valid = false;
 					}
 				}
 			}
@@ -186,23 +186,23 @@ namespace SyroNor.Utils.Emailer
 				if (!int.TryParse(args[PORT], out port))
 				{
 					Console.WriteLine(string.Format("Please provide a valid number for the /{0} argument.", PORT));
-					exitLoop = false;
+					valid = false;
 				}
 			}
 
 			// If all the others are fine, verify if all the mandatory arguments are in order
-			if (exitLoop)
+			if (valid)
 			{
 				if (!args.ContainsKey(SERVER) || !args.ContainsKey(TO) || !args.ContainsKey(FROM))
 				{
 					Console.WriteLine(string.Format("You must provide values for mandatory arguments: /{0}, /{1} and /{2}.", SERVER, TO, FROM));
-					exitLoop = false;
+					valid = false;
 				}
 			}
 
 			// Reset value to normal
 			Console.ResetColor();
-			return exitLoop;
+			return valid;
 		}
 
 		/// <summary>
