@@ -162,10 +162,9 @@ namespace SyroNor.Utils.Emailer
 			// Check if each provided attachment exist
 			if (args.ContainsKey(ATTACHMENT))
 			{
-				string attachments = args[ATTACHMENT];
 				// An empty segment, for example from a trailing ';', fails File.Exists and is
 				// reported as a missing attachment.
-				string[] attachmentList = attachments.Split(new char[] { SPLITTER });
+				string[] attachmentList = args[ATTACHMENT].Split(new char[] { SPLITTER });
 
 				foreach (string attachment in attachmentList)
 				{
@@ -180,10 +179,9 @@ namespace SyroNor.Utils.Emailer
 			// Check if port has a valid numeric value
 			if (args.ContainsKey(PORT))
 			{
-				int port = -1;
 				// This check is what allows SendEmail to use Convert.ToInt32 on the same value. No
 				// range check is made, so values such as 0 or negative numbers pass this point.
-				if (!int.TryParse(args[PORT], out port))
+				if (!int.TryParse(args[PORT], out _))
 				{
 					Console.WriteLine(string.Format("Please provide a valid number for the /{0} argument.", PORT));
 					valid = false;
@@ -263,8 +261,7 @@ namespace SyroNor.Utils.Emailer
 				// Attachments
 				if (args.ContainsKey(ATTACHMENT))
 				{
-					string attachments = args[ATTACHMENT];
-					string[] attachmentList = attachments.Split(new char[] { SPLITTER });
+					string[] attachmentList = args[ATTACHMENT].Split(new char[] { SPLITTER });
 					foreach (string attachment in attachmentList)
 					{
 						// Validation checked that every path exists. A file removed since then
